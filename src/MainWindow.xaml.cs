@@ -100,6 +100,7 @@ namespace JetFiler
                 myDataSet = new MyDataSet();
                 myDataSet.CreateTables();
 
+                QuickListBox.Items.Clear();
                 QuickListBox.Items.Add(string.Format("再生回数トップ{0}", setting.xmlRoot.topCount));
                 QuickListBox.Items.Add(string.Format("最近見た動画トップ{0}", setting.xmlRoot.topCount));
                 QuickListBox.Items.Add(string.Format("最近登録した動画トップ{0}", setting.xmlRoot.topCount));
@@ -124,6 +125,8 @@ namespace JetFiler
 
         private void Unload()
         {
+            SaveColumnWidths();
+            setting.SerializeWindowState(this);
             myDataSet.Unload();
             LogManager.Shutdown();
         }
@@ -1118,7 +1121,18 @@ namespace JetFiler
                 {
                     ParseFFMpegResult(ref item, results);
                 }
-                bResult = myDataSet.InsertContentRow(item);
+                if (workerThread)
+                {
+                    // 一覧に結び付いたテーブルなので、行の追加はメインスレッドで行う
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
+                        bResult = myDataSet.InsertContentRow(item);
+                    }));
+                }
+                else
+                {
+                    bResult = myDataSet.InsertContentRow(item);
+                }
                 if (!bResult && item.mediaType == MediaType.MEDIA_VIDEO)
                 {
                     try

@@ -13,6 +13,10 @@ namespace JetFiler
 		public const int REGDB_E_CLASSNOTREG = -2147221164;
 		private bool closeActual;
 		private AxQTOControlLib.AxQTControl axQt;
+		/// <summary>
+		/// The URL that Play got before Window_Loaded created the control.
+		/// </summary>
+		private string pendingUrl;
 		public QtWindow() {
 			this.closeActual = false;
 			this.InitializeComponent();
@@ -37,8 +41,13 @@ namespace JetFiler
 				}
 				System.Windows.MessageBox.Show(errorMessage, "Error");
 			}
+			if (this.pendingUrl != null) {
+				this.Play(this.pendingUrl);
+			}
 		}
 		public void Play(string url) {
+			// Show() raises Loaded only later, so the first Play comes before the control exists.
+			this.pendingUrl = url;
 			if (this.axQt != null) {
 				try {
 					this.axQt.Sizing = QTSizingModeEnum.qtMovieFitsControl;

@@ -1,0 +1,9 @@
+namespace JetFiler
+{
+	public partial class Volumes
+	{
+		public Volumes(MainWindow mainWindow) : this(mainWindow.myDataSet, GetCurrentDrive())
+		{
+		}
+	}
+}
