@@ -76,7 +76,6 @@ namespace JetFiler
 			}
 
 			contentAdapter = new SQLiteDataAdapter(SELECT_ALL_CONTENT, connection);
-			contentAdapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
 			var builder = new SQLiteCommandBuilder(contentAdapter);
 			builder.ConflictOption = ConflictOption.OverwriteChanges;
 		}
@@ -98,9 +97,7 @@ namespace JetFiler
 
 		public void LoadContentTable()
 		{
-			contentTable.Clear();
-			contentAdapter.Fill(contentTable);
-			contentSql = null;
+			ReloadContentTable(null, true);
 		}
 
 		/// <summary>
