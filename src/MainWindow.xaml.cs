@@ -297,6 +297,9 @@ namespace JetFiler
 
         private void RefreshCategoryComboBox()
         {
+            // 表示中のジャンルを残し、編集したことにしない
+            internalEditChange = true;
+            var shownCategory = CategoryCB.Text;
             CategoryCB.Items.Clear();
             CategoryListBox.Items.Clear();
             foreach (var category in currentCategories)
@@ -304,6 +307,8 @@ namespace JetFiler
                 CategoryCB.Items.Add(category);
                 CategoryListBox.Items.Add(category);
             }
+            CategoryCB.Text = shownCategory;
+            internalEditChange = false;
         }
 
         private void RefreshKeywordListBox()
@@ -975,7 +980,7 @@ namespace JetFiler
                 }
                 else
                 {
-                    using (var stream = new FileStream(imagePath, FileMode.Open))
+                    using (var stream = new FileStream(imagePath, FileMode.Open, FileAccess.Read))
                     {
                         var frame = BitmapFrame.Create(stream);
                         image.Source = new WriteableBitmap(frame);
@@ -1035,7 +1040,7 @@ namespace JetFiler
 
             item.created = DateTime.SpecifyKind(info.CreationTime, DateTimeKind.Utc);
             item.modified = DateTime.SpecifyKind(info.LastWriteTime, DateTimeKind.Utc);
-            item.registered = DateTime.UtcNow;
+            item.registered = DateTime.SpecifyKind(DateTime.Now, DateTimeKind.Utc);
 
             // サムネイル画像のパスを決定する
             var thumbnailPath = setting.GetThumbnailPath(item.guid.ToString());
@@ -1165,7 +1170,7 @@ namespace JetFiler
                 psi.StandardErrorEncoding = Encoding.UTF8;
             }
             psi.CreateNoWindow = true;
-            psi.Arguments = string.Format("-i \"{0}\" -f image2 -ss 1 -frames 1 -vf scale=160:-1 \"{1}\"",
+            psi.Arguments = string.Format("-y -i \"{0}\" -f image2 -ss 1 -frames 1 -vf scale=160:-1 \"{1}\"",
                 contentPath, thumbnailPath);
             try
             {
@@ -1525,7 +1530,7 @@ namespace JetFiler
 
         private void MenuRecreate_Click(object sender, RoutedEventArgs e)
         {
-            var row = (DataRowView)ContentsDetailView.SelectedItem;
+            var row = (DataRowView)currentListView.SelectedItem;
             if (row != null)
             {
                 var mediaType = (MediaType)Common.ToInt32(row["mediatype"]);

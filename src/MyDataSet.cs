@@ -39,6 +39,7 @@ namespace JetFiler
 
 		private SQLiteConnection connection;
 		private SQLiteDataAdapter contentAdapter;
+		private SQLiteCommandBuilder contentBuilder;
 		private string contentSql;
 
 		public MyDataSet()
@@ -76,8 +77,8 @@ namespace JetFiler
 			}
 
 			contentAdapter = new SQLiteDataAdapter(SELECT_ALL_CONTENT, connection);
-			var builder = new SQLiteCommandBuilder(contentAdapter);
-			builder.ConflictOption = ConflictOption.OverwriteChanges;
+			contentBuilder = new SQLiteCommandBuilder(contentAdapter);
+			contentBuilder.ConflictOption = ConflictOption.OverwriteChanges;
 		}
 
 		private bool TableExists(string name)
@@ -195,7 +196,8 @@ namespace JetFiler
 		public void UpdatePlayRecord(DataRow row)
 		{
 			row["playcount"] = Convert.ToInt64(row["playcount"]) + 1;
-			row["lastplay"] = DateTime.UtcNow.ToBinary();
+			// 他の日時と同じく、ローカル時刻を Utc として保存する
+			row["lastplay"] = DateTime.SpecifyKind(DateTime.Now, DateTimeKind.Utc).ToBinary();
 			UpdateContentTable();
 		}
 
@@ -234,6 +236,8 @@ namespace JetFiler
 		public List<DeleteItem> FindMissingContent(Volumes volumes)
 		{
 			var list = new List<DeleteItem>();
+			// ネットワークコンピュータは共有 (\\computer\share) ごとに接続できるかを調べる
+			var shares = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 			using (var command = new SQLiteCommand("SELECT guid, volumeserial, folder, filename FROM content", connection))
 			using (var reader = command.ExecuteReader()) {
 				while (reader.Read()) {
@@ -242,6 +246,15 @@ namespace JetFiler
 					item.drive = volumes.SerialToDriveLetter(reader.GetString(1));
 					item.folder = reader.GetString(2);
 					item.filename = reader.GetString(3);
+					if (item.drive.StartsWith(@"\\")) {
+						var share = item.drive + "\\" + item.folder.TrimStart('\\').Split('\\')[0];
+						if (!shares.ContainsKey(share)) {
+							shares[share] = Directory.Exists(share);
+						}
+						if (!shares[share]) {
+							continue;
+						}
+					}
 					if (item.drive.Length > 0 && !File.Exists(String.Format("{0}{1}\\{2}", item.drive, item.folder, item.filename))) {
 						list.Add(item);
 					}
@@ -337,6 +350,9 @@ namespace JetFiler
 
 		public void Unload()
 		{
+			// コマンドが残るとデータベースファイルが開いたままになる
+			contentBuilder.Dispose();
+			contentAdapter.Dispose();
 			connection.Close();
 			connection.Dispose();
 		}

@@ -28,10 +28,13 @@ namespace JetFiler
 		{
 			xmlRoot.Main.state = window.WindowState == WindowState.Maximized ? WindowState.Maximized : WindowState.Normal;
 			var bounds = window.WindowState == WindowState.Normal ? new Rect(window.Left, window.Top, window.Width, window.Height) : window.RestoreBounds;
-			xmlRoot.Main.Left = bounds.Left;
-			xmlRoot.Main.Top = bounds.Top;
-			xmlRoot.Main.Width = bounds.Width;
-			xmlRoot.Main.Height = bounds.Height;
+			// 閉じた後の RestoreBounds は空なので、前の位置のままにする
+			if (!bounds.IsEmpty) {
+				xmlRoot.Main.Left = bounds.Left;
+				xmlRoot.Main.Top = bounds.Top;
+				xmlRoot.Main.Width = bounds.Width;
+				xmlRoot.Main.Height = bounds.Height;
+			}
 			Save();
 		}
 	}

@@ -45,7 +45,7 @@ namespace JetFiler.Tests
 			item.mediaType = MediaType.MEDIA_VIDEO;
 			item.created = DateTime.SpecifyKind(new DateTime(2024, 5, 10, 12, 0, 0), DateTimeKind.Utc);
 			item.modified = item.created;
-			item.registered = DateTime.UtcNow;
+			item.registered = DateTime.SpecifyKind(DateTime.Now, DateTimeKind.Utc);
 			return item;
 		}
 

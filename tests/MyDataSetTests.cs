@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using Xunit;
 
 namespace JetFiler.Tests
@@ -63,18 +64,48 @@ namespace JetFiler.Tests
 			Assert.Null(reopened.FindGuid(deleted));
 		}
 
+		/// <summary>
+		/// ログを保存: after Unload nothing holds JetFiler.db, so the zip can read it.
+		/// </summary>
+		[Fact]
+		public void UnloadReleasesTheDatabaseFile()
+		{
+			var myDataSet = new MyDataSet();
+			myDataSet.CreateTables();
+			myDataSet.LoadContentTable();
+			Register(myDataSet, Item("1A2B3C4D", @"\videos", "a.mp4"));
+			Register(myDataSet, Item("1A2B3C4D", @"\videos", "b.mp4"));
+			myDataSet.Unload();
+
+			var database = Path.Combine(folder, "JetFiler.db");
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.DoesNotContain(new DirectoryInfo("/proc/self/fd").GetFileSystemInfos(), fd => fd.LinkTarget == database);
+		}
+
+		/// <summary>
+		/// 最後の再生日時 is kept as local time, as the other dates are, so it shows and filters by the local day.
+		/// </summary>
 		[Fact]
 		public void PlayRecordCountsEachPlay()
 		{
-			var myDataSet = Open();
-			var row = Register(myDataSet, Item("1A2B3C4D", @"\videos", "a.mp4"));
-			var before = DateTime.UtcNow;
-			myDataSet.UpdatePlayRecord(row);
-			myDataSet.UpdatePlayRecord(row);
+			var zone = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+			TimeZoneInfo.ClearCachedData();
+			try {
+				var myDataSet = Open();
+				var row = Register(myDataSet, Item("1A2B3C4D", @"\videos", "a.mp4"));
+				var before = DateTime.Now;
+				myDataSet.UpdatePlayRecord(row);
+				myDataSet.UpdatePlayRecord(row);
 
-			var saved = Open().contentTable.Rows[0];
-			Assert.Equal(2L, saved["playcount"]);
-			Assert.InRange(DateTime.FromBinary((long)saved["lastplay"]), before, DateTime.UtcNow);
+				var saved = Open().contentTable.Rows[0];
+				Assert.Equal(2L, saved["playcount"]);
+				Assert.InRange(DateTime.FromBinary((long)saved["lastplay"]), before, DateTime.Now);
+			} finally {
+				Environment.SetEnvironmentVariable("TZ", zone);
+				TimeZoneInfo.ClearCachedData();
+			}
 		}
 
 		[Fact]

@@ -95,22 +95,30 @@ namespace JetFiler.Tests
 			var drive = Path.Combine(folder, "drive");
 			File.WriteAllText(drive + @"\v\kept.mp4", "");
 			var volumes = new Volumes(myDataSet, new List<VolumeItem> { Local(drive, "0000ABCD", "USB") });
+			volumes.AddToVolumeTable(Network("nas"));
+			// Only the share \\nas\share can be reached; \\nas\off is switched off.
+			Directory.CreateDirectory(Path.Combine(folder, @"\\nas\share"));
 
 			var kept = Item("0000ABCD", @"\v", "kept.mp4");
 			var gone = Item("0000ABCD", @"\v", "gone.mp4");
 			var unplugged = Item("99998888", @"\v", "gone.mp4");
-			foreach (var item in new[] { kept, gone, unplugged }) {
+			var goneFromShare = Item("nas", @"\share\v", "gone.mp4");
+			var offline = Item("nas", @"\off\v", "gone.mp4");
+			foreach (var item in new[] { kept, gone, unplugged, goneFromShare, offline }) {
 				myDataSet.InsertContentRow(item);
 			}
 			myDataSet.UpdateContentTable();
 
+			var current = Directory.GetCurrentDirectory();
+			Directory.SetCurrentDirectory(folder);
 			var missing = myDataSet.FindMissingContent(volumes);
-			Assert.Equal(gone.guid.ToString(), Assert.Single(missing).guid);
+			Directory.SetCurrentDirectory(current);
+			Assert.Equal(new[] { gone.guid.ToString(), goneFromShare.guid.ToString() }, missing.ConvertAll(m => m.guid));
 			Assert.Equal(drive, missing[0].drive);
 
 			myDataSet.DeleteContent(missing);
 			myDataSet.ReloadContentTable(null, true);
-			Assert.Equal(2, myDataSet.contentTable.Rows.Count);
+			Assert.Equal(3, myDataSet.contentTable.Rows.Count);
 			Assert.Null(myDataSet.FindGuid(gone));
 		}
 	}
