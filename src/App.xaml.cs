@@ -12,6 +12,14 @@ namespace JetFiler
 	public partial class App : Application
 	{
 		protected override void OnStartup(StartupEventArgs e) {
+			StartLog();
+			base.OnStartup(e);
+		}
+
+		/// <summary>
+		/// ログを書き始める。ログの保存で LogManager.Shutdown したあとにも呼ぶ
+		/// </summary>
+		internal static void StartLog() {
 			var appender = new RollingFileAppender();
 			appender.File = Path.Combine(MyDataSet.appDataFolder, "Logs") + Path.DirectorySeparatorChar;
 			appender.AppendToFile = true;
@@ -21,7 +29,6 @@ namespace JetFiler
 			appender.Layout = new PatternLayout("%date [%thread] %-5level %logger - %message%newline");
 			appender.ActivateOptions();
 			BasicConfigurator.Configure(appender);
-			base.OnStartup(e);
 		}
 	}
 }

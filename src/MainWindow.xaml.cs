@@ -887,11 +887,10 @@ namespace JetFiler
                 {
                     try
                     {
-                        var row = myDataSet.contentTable.Rows.Find(guid);
-
-                        // デリゲートで再生する
+                        // デリゲートで再生する (テーブルは UI スレッドでだけ読む)
                         this.Dispatcher.Invoke(new Action(() =>
                         {
+                            var row = myDataSet.contentTable.Rows.Find(guid);
                             Play(row, false);
                         }));
                     }
@@ -1100,6 +1099,12 @@ namespace JetFiler
                                 bSkip = true;
                                 break;
                         }
+                    }
+                    else
+                    {
+                        // ダイアログを閉じた場合は飛ばす (登録済みの行を二重に追加しない)
+                        logger.Info("SkipContent: " + path);
+                        return false;
                     }
                 }
                 // サムネイルは既存を使用する
@@ -1381,7 +1386,6 @@ namespace JetFiler
 
         private void AddFiles(string[] files)
         {
-            int count = 0;
             var currentMode = AddMode.ADD;
             if (volumes.Reload())
             {
@@ -1392,16 +1396,10 @@ namespace JetFiler
                 var volume = volumes.PathToVolume(path1);
                 if (volume != null)
                 {
-                    if (count == 0)
-                    {
-                        volumes.AddToVolumeTable(volume);
-                    }
+                    // ファイルごとにそのボリュームを登録する (登録済みならそのまま)
+                    volumes.AddToVolumeTable(volume);
+                    // SKIP_ALL は登録済みのファイルを飛ばすだけで、残りのファイルは追加する
                     AddContent(volume.volumeSerial, path1, ref currentMode, false);
-                    if (currentMode == AddMode.SKIP_ALL)
-                    {
-                        break;
-                    }
-                    ++count;
                 }
             }
 
@@ -1503,7 +1501,8 @@ namespace JetFiler
                     System.Windows.MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
 
-                // もういちどテーブルをロードする
+                // もういちどログを始めて、テーブルをロードする
+                App.StartLog();
                 LoadTables();
                 ShowContentsView();
             }
@@ -1544,7 +1543,7 @@ namespace JetFiler
                         var thumbnailPath = setting.GetThumbnailPath(id);
                         if (CreateThumbnail(path, false, thumbnailPath, out results))
                         {
-                            ContentsDetailView.Items.Refresh();
+                            currentListView.Items.Refresh();
                         }
                     }
                 }
@@ -2622,6 +2621,9 @@ private const uint SHGFI_TYPENAME = 0x000000400;    // get type name
 [DllImport("shell32.dll")]
 private static extern IntPtr SHGetFileInfo(string pszPath, uint dwFileAttributes, ref SHFILEINFO psfi, uint cbSizeFileInfo, uint uFlags);
 
+[DllImport("user32.dll")]
+private static extern bool DestroyIcon(IntPtr hIcon);
+
 private struct SHFILEINFO
 {
 public IntPtr hIcon;
@@ -2642,6 +2644,7 @@ IntPtr res = SHGetFileInfo(path, 0, ref sh, (uint)Marshal.SizeOf(sh), SHGFI_ICON
 if (res != IntPtr.Zero)
 {
     ImageSource source = Imaging.CreateBitmapSourceFromHIcon(sh.hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+    DestroyIcon(sh.hIcon);
     image.Source = source;
     return true;
 }

@@ -194,6 +194,8 @@ namespace JetFiler
 			this.OKBtn.IsEnabled = false;
 			this.CancelBtn.Content = "中止";
 			this.Cursor = System.Windows.Input.Cursors.Wait;
+			// 中止がスレッドの開始より先に押されても消えないよう、ここで下ろす
+			stopRequest = false;
 			workerThread = new Thread(new ThreadStart(Scan));
 			workerThread.Start();
 		}
@@ -289,12 +291,11 @@ namespace JetFiler
 			}
 		}
 		/// <summary>
-		/// currentAddMode carries across drives, and SKIP_ALL ends the whole scan. The content
-		/// table is updated even after a stop. FinishedScan is invoked here only when the user has
-		/// not already stopped the scan.
+		/// currentAddMode carries across drives, so SKIP_ALL skips registered files on every drive.
+		/// The content table is updated even after a stop. FinishedScan is invoked here only when
+		/// the user has not already stopped the scan.
 		/// </summary>
 		private void Scan()	{
-			stopRequest = false;
 			addCount = 0;
 			AddMode currentAddMode = AddMode.ADD;
 			foreach (ScanDriveItem item in scanDriveList) 
@@ -303,9 +304,6 @@ namespace JetFiler
 					break;
 				}
 				currentAddMode = ScanFolder(item.volume.volumeSerial, 0, item.folder, currentAddMode) ;
-				if (currentAddMode == AddMode.SKIP_ALL) {
-					break;
-				}
 			}
             mainWindow.myDataSet.UpdateContentTable();
             if (stopRequest == false) {
