@@ -1272,10 +1272,10 @@ namespace JetFiler
                         }
                         else
                         {
-                            var width = ExtractVideoSize(line);
-                            if (width != 0)
+                            var videoSize = ExtractVideoSize(line);
+                            if (videoSize != 0)
                             {
-                                item.videoSize = width;
+                                item.videoSize = videoSize;
                             }
                         }
                     }
@@ -1391,15 +1391,15 @@ namespace JetFiler
             {
                 RefreshDriveListView();
             }
-            foreach (string path1 in files)
+            foreach (string path in files)
             {
-                var volume = volumes.PathToVolume(path1);
+                var volume = volumes.PathToVolume(path);
                 if (volume != null)
                 {
                     // ファイルごとにそのボリュームを登録する (登録済みならそのまま)
                     volumes.AddToVolumeTable(volume);
                     // SKIP_ALL は登録済みのファイルを飛ばすだけで、残りのファイルは追加する
-                    AddContent(volume.volumeSerial, path1, ref currentMode, false);
+                    AddContent(volume.volumeSerial, path, ref currentMode, false);
                 }
             }
 
@@ -2457,11 +2457,11 @@ namespace JetFiler
                             }
                         }
 
-                        var dataView = CollectionViewSource.GetDefaultView(this.dataView);
-                        dataView.SortDescriptions.Clear();
+                        var collectionView = CollectionViewSource.GetDefaultView(dataView);
+                        collectionView.SortDescriptions.Clear();
                         var sortDescription = new SortDescription(sqlColumn, direction);
-                        dataView.SortDescriptions.Add(sortDescription);
-                        dataView.Refresh();
+                        collectionView.SortDescriptions.Add(sortDescription);
+                        collectionView.Refresh();
 
                         if (direction == ListSortDirection.Ascending)
                         {
