@@ -79,8 +79,6 @@ namespace JetFiler
 				hWndOwner = Win32API.GetActiveWindow();
 
 			IntPtr pIDLRoot = Win32API.Shell32.SHSimpleIDListFromPath(rootFolder);
-			if (pIDLRoot == IntPtr.Zero)
-				pIDLRoot = (IntPtr)0;
 			int mergedOptions = publicOptions | privateOptions;
 			// The new dialog style needs an STA thread for OLE. On an MTA thread the flag is
 			// dropped and the older dialog is shown instead.

@@ -1073,7 +1073,6 @@ namespace JetFiler
                                 skipForm.Owner = this;
                                 dlgResult = skipForm.ShowDialog().Equals(true);
                                 newMode = skipForm.addMode;
-                                return;
                             }));
                             currentAddMode = newMode;
                         }
@@ -1290,8 +1289,7 @@ namespace JetFiler
                 var pos = line.IndexOf(':');
                 if (pos > 0)
                 {
-                    line = line.Substring(pos + 1).Trim();
-                    return line;
+                    return line.Substring(pos + 1).Trim();
                 }
             }
             return null;
@@ -2016,10 +2014,10 @@ namespace JetFiler
                     VideoInfoEdit.Text = Common.StringArrayToCommaString(strVideoInfo);
                     var strAudioInfo = new string[] { Common.ChannelsToString(view["audiochannels"]), Common.SamplingRateToString(view["audiosamplingrate"]), Common.BitRateToString(view["audiobitrate"]) };
                     AudioInfoEdit.Text = Common.StringArrayToCommaString(strAudioInfo);
-                    FileSizeEdit.Text = String.Format("{0:#,0}", (Int64)view["filesize"]); ;
+                    FileSizeEdit.Text = String.Format("{0:#,0}", (Int64)view["filesize"]);
                     CreatedTimeEdit.Text = Common.ToDateTime(view["created"]);
                     ModifiedTimeEdit.Text = Common.ToDateTime(view["modified"]);
-                    RegisteredTimeEdit.Text = Common.ToDateTime(view["registered"]); ;
+                    RegisteredTimeEdit.Text = Common.ToDateTime(view["registered"]);
                     KeywordSelectListBox.Items.Clear();
                     foreach (var keyword in view["keywords"].ToString().Split('\n'))
                     {

@@ -100,13 +100,11 @@ namespace JetFiler
 		/// </summary>
 		private System.Windows.Controls.TextBlock GetRelatedTextBlock(System.Windows.FrameworkElement reference) {
 			var parent = (System.Windows.Controls.DockPanel)reference.Parent;
-			System.Windows.Controls.TextBlock wkBlock;
 			foreach (var wkChild in System.Windows.LogicalTreeHelper.GetChildren(parent)) {
 				if (wkChild.GetType() != typeof(System.Windows.Controls.TextBlock)) {
 					continue;
 				}
-				wkBlock = (System.Windows.Controls.TextBlock)wkChild;
-				return wkBlock;
+				return (System.Windows.Controls.TextBlock)wkChild;
 			}
 			return null;
 		}
